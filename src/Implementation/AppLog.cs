@@ -175,10 +175,11 @@ namespace PVD2Model.Implementation
         }
         public AppLogImpl(string inLogFilename, EventMap inMap) : this(inLogFilename, inMap, inMap, new LogBufferEvents(inMap)) {}
         /// <summary>
-        /// The event map is replaced after chaining; the chained constructor gets a null map for
-        /// its launcher and events, so Log must not fire before these are set.
+        /// The chained constructor gets a null map; the map, launcher and events are then taken
+        /// from a new EventMap that logs through this instance. With no file name nothing is
+        /// logged before they are set.
         /// </summary>
-        public AppLogImpl() : this("",null) { m_EventMap = new EventMap(this); }
+        public AppLogImpl() : this("",null) { EventMap theMap = new EventMap(this); m_EventMap = theMap; m_Launcher = theMap; mEvents = new LogBufferEvents(theMap); }
         public IEnumerable<AppLogMessage> Messages { get { return mBuffer; } }
         public ILogBufferEvents Events { get { return mEvents; } }
         private void DoLog(string inMessage, string inLevel, DateTime inTime)

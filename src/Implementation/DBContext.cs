@@ -33,7 +33,7 @@ namespace PVD2Model.Implementation
                 return mDB;
             }
         }
-        public IDBClip Clip { get { return mClip; } }
+        public SimpleDom.IDBClip Clip { get { return mClip; } }
         
         public System.Collections.Generic.IEnumerable<IQueryObject> OngoingQueries
         {

@@ -126,12 +126,13 @@ namespace PVD2Model.Implementation
         }
 
         /// <summary>
-        /// Assumes a live loader; any state other than Running switches to Running.
+        /// Assumes a live loader; a paused loader resumes Running, any other state (Running, or
+        /// Playing after playback) pauses.
         /// </summary>
         public void ToggleLoadingPause()
         {
-            mLoader.State = mLoader.State == ObjectFrameDBNet.LoadState.Running ?
-                ObjectFrameDBNet.LoadState.Paused : ObjectFrameDBNet.LoadState.Running;
+            mLoader.State = IsLoadingPaused ?
+                ObjectFrameDBNet.LoadState.Running : ObjectFrameDBNet.LoadState.Paused;
             mEvents.LoadingPauseChanged.Fire(mLauncher);
         }
 

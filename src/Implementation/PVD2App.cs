@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using ObjectFrameDBNet;
 using PVD2Model.SimpleDom;
-using PVD2Model.Threading;
 using PVD2Model.Util;
-using PVD2Model.Drive;
 
 namespace PVD2Model.Implementation
 {

@@ -69,7 +69,7 @@ namespace PVD2Model.Implementation
             if( mContext != null && mContext.DB != null )
                 return new RecordingDBLocker( mContext.DB.DB );
             // A locker around null is returned rather than null when there is no database.
-            return new RecordingDBLocker( null );
+            return new RecordingDBLocker( (IObjectFrameDBNet)null );
         }
         public IEnumerable<IDBClip> Clips { get { return mContexts.Select( item => item.Clip ); } }
         public IDBClip RecordingClip { get { return (mRecordingContext != null ? mRecordingContext.Clip : null ); } }

@@ -165,10 +165,10 @@ namespace PVD2Model.Implementation
 				default:
 					throw new Exception("Unrecognized file type");
 				case FileTypes.OFDB:
-					theProject = PVD2ProjectImpl.CreateFromOFDBFile(theArgs, inFilename);
+					theProject = (PVD2Project)PVD2ProjectImpl.CreateFromOFDBFile(theArgs, inFilename);
 					break;
 				case FileTypes.Project:
-					theProject = PVD2ProjectImpl.CreateFromProjectFile(theArgs, inFilename);
+					theProject = (PVD2Project)PVD2ProjectImpl.CreateFromProjectFile(theArgs, inFilename);
 					break;
 				case FileTypes.Stream:
 					throw new Exception("Project managers don't handle the stream types, pre-convert data before you get here");
@@ -181,7 +181,7 @@ namespace PVD2Model.Implementation
 		{
 			// Unlike the other overloads, this one does not open its own event batch.
 			PVD2ProjectArgs theArgs = CreateProjectArgs(inTitle, inMenuTitle);
-			PVD2Project theProject = PVD2ProjectImpl.Create(theArgs,inDb);
+			PVD2Project theProject = (PVD2Project)PVD2ProjectImpl.Create(theArgs,inDb);
 			InternalAddProject(theProject);
 		}
 		public void OpenProject(AsyncLoader inLoader, DateTime inCreationDate, string inTempDir, string inProjectDir)
@@ -200,7 +200,7 @@ namespace PVD2Model.Implementation
 				// a remote connection named "dev" the title becomes "dev - PVD2" and the menu
 				// title "dev".
 				PVD2ProjectArgs theArgs = CreateProjectArgs(theMenuTitle, theTitle, inCreationDate, inTempDir, inProjectDir);
-				PVD2Project theProject = PVD2ProjectImpl.Create(theArgs, inLoader);
+				PVD2Project theProject = (PVD2Project)PVD2ProjectImpl.Create(theArgs, inLoader);
 				InternalAddProject(theProject);
 			}
 		}

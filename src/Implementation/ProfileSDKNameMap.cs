@@ -65,7 +65,7 @@ namespace PVD2Model.Implementation
 
             // Every child of the SDK is treated as an event. A duplicate event value makes
             // Dictionary.Add throw, and the value is cut to ushort, so ids above 65535 wrap.
-            foreach (ObjectFrameDBNet.SObjectHandle child in inDB.GetChildren(inSDK.m_Ptr))
+            foreach (System.IntPtr child in inDB.GetChildren(inSDK.m_Ptr))
             {
                 ushort eventValue = (ushort)inDB.GetPropertyValueInt(child, valueHandle);
                 string eventName = inDB.GetPropertyValueString(child, namesHandle);

@@ -29,9 +29,9 @@ namespace PVD2Model.SimpleDom
     private EExtendedPropertyType DoGetPropertyType( IObjectFrameDBNet inDB )
     {
       bool isBitFlags = false;
-      if ( m_Desc.m_Type == EPropertyType.UInt32Property )
+      if ( m_Desc.m_Type == EPropertyType.I32 )
       {
-        // Only a UInt32 property that has at least one bitflag name registered for this type and
+        // Only an I32 property that has at least one bitflag name registered for this type and
         // name counts as bit flags; an empty name list leaves it a plain integer.
         isBitFlags = inDB.GetU32BitflagNames(m_TypeIndex, m_Desc.m_Name).Any();
       }

@@ -607,3 +607,81 @@ namespace PVD2Model.SimpleDom
     }
   }
 }
+
+namespace PVD2Model.SimpleDom
+{
+
+  /// <summary>
+  /// References a struct view inside one entry of an array property. Alive while the object
+  /// exists and the index is below the property length.
+  /// </summary>
+  public class CStructArrayPropertyEntryReference : IObjectReference, IArrayEntryReference, IStructEntryReference
+  {
+    SObjectHandle m_Handle;
+    SPropertyHandle m_Property;
+    string m_PropertyPrefix;
+    int m_EntryIndex;
+    IObjectReference m_Parent;
+    public SObjectHandle Handle { get { return m_Handle; } }
+    public string PropertyPrefix { get { return m_PropertyPrefix; } }
+    public int EntryIndex { get { return m_EntryIndex; } }
+
+    public CStructArrayPropertyEntryReference( SObjectHandle inHandle, SPropertyHandle inProperty, string inPrefix, int inEntryIndex, IObjectReference inParent )
+    {
+      m_Handle = inHandle;
+      m_Property = inProperty;
+      m_PropertyPrefix = inPrefix;
+      m_EntryIndex = inEntryIndex;
+      m_Parent = inParent;
+    }
+    public CStructArrayPropertyEntryReference() : this( new SObjectHandle(), new SPropertyHandle(), "", 0, null ) { }
+
+    public IDBObject Realize( IObjectFrameDB inDB )
+    {
+      DBEngineBase base_db = inDB as DBEngineBase;
+      if ( base_db == null )
+        return null;
+
+      if ( IsAlive( inDB ) )
+      {
+        return new DBArrayPropertyStructEntry( m_Handle, m_Property, base_db, m_EntryIndex, m_PropertyPrefix, m_Parent );
+      }
+      return null;
+    }
+    public string ToDBString( bool inDisplayNamespaces, IObjectFrameDB inDB )
+    {
+      if ( m_Handle.m_Handle != 0 )
+      {
+        string typeName = CDBObjectBaseReference.GetObjectTypeName( inDB.DB.GetObjectTypeName( inDB.DB.GetArrayPropertyTypeIndex( m_Property ) ) );
+        string propName = inDB.DB.GetPropertyDesc( m_Property ).m_Name;
+        return CDBObjectBaseReference.ProcessObjectName( string.Format( "{0} - {1}[{2}].{3}", propName, typeName, m_EntryIndex, m_PropertyPrefix ), inDisplayNamespaces );
+      }
+      return "InvalidHandle";
+    }
+    public bool IsAlive( IObjectFrameDB inDB )
+    {
+      return inDB.IsObjectAlive( m_Handle )
+        && (int)( inDB.DB.GetArrayPropertyLength( inDB.DB.HandleToPtr( m_Handle ), m_Property ) ) > m_EntryIndex;
+    }
+    public override bool Equals( object obj )
+    {
+      CStructArrayPropertyEntryReference other = obj as CStructArrayPropertyEntryReference;
+      return ( other != null && m_Handle.m_Handle == other.m_Handle.m_Handle
+        && m_Property.m_Handle == other.m_Property.m_Handle
+        && m_PropertyPrefix == other.m_PropertyPrefix && m_EntryIndex == other.m_EntryIndex );
+    }
+    public override int GetHashCode()
+    {
+      return m_Handle.GetHashCode() ^ m_PropertyPrefix.GetHashCode() ^ m_EntryIndex.GetHashCode();
+    }
+
+    public void Serialize( IPVD2ModelSerializer inSerializer )
+    {
+      inSerializer.Serialize( "PropertyPrefix", ref m_PropertyPrefix );
+      inSerializer.Serialize( "Handle", ref m_Handle.m_Handle );
+      inSerializer.Serialize( "Parent", ref m_Parent );
+      inSerializer.Serialize( "EntryIndex", ref m_EntryIndex );
+      inSerializer.Serialize( "Property", ref m_Property.m_Handle );
+    }
+  }
+}

@@ -38,7 +38,7 @@ namespace PVD2Model.SimpleDom
                 from item in mProperties
                 let properties = inFrame.GetFrameValues(item.mInstance, item.mProperty)
                 let val = properties.LastOrDefault()
-                select Marshalling.MarshalToDouble( val );
+                select (double)Marshalling.MarshalToDouble( val );
             var doubleVals = finalResults.ToArray(); 
             Trace.Assert(doubleVals.Length == mColumns.Length);
             return new FrameQueryResult(mColumns, doubleVals.ToArray());

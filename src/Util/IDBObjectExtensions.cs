@@ -87,7 +87,7 @@ namespace PVD2Model.Util
         public static double GetDoubleProperty(IDBObject inObject, string inPropertyName)
         {
             if (inObject != null)
-                return Marshalling.MarshalToDouble(inObject.GetPropertyValue(inPropertyName));
+                return (double)Marshalling.MarshalToDouble(inObject.GetPropertyValue(inPropertyName));
             return 0.0f;
         }
 

@@ -195,7 +195,7 @@ namespace PVD2Model.Util
 			String shape2PropertyName = GetPhysXVersionedName( firstObj, "Shape 2", "Shape1" );
 			if ( contactArray != null )
 			{
-				foreach ( IDBObject item in contactArray)
+				foreach ( IDBObject item in contactArray.Children)
 				{
 					// Counts contacts, not actor hits, so this total can be smaller than the sum
 					// of the per-actor counts.

@@ -44,11 +44,6 @@ namespace PVD2Model
 		int mBatchDepth;
 		List<EventSpecification> mBatchedEvents = new List<EventSpecification>();
 		IEventLauncher mImmediateLauncher;
-		/// <summary>
-		/// Set while a handler failure is being logged: logging can fire events itself, and a
-		/// handler failing again there is not logged a second time, so the two cannot recurse.
-		/// </summary>
-		bool mLoggingFailure;
 
 		public EventMap( IAppLog inLog )
 		{
@@ -94,18 +89,8 @@ namespace PVD2Model
 				}
 				catch ( Exception e )
 				{
-					if ( mLoggingFailure )
-						continue;
-					mLoggingFailure = true;
-					try
-					{
-						mLog.Log( "Event handler failed for " + inEvent.Name, AppLogMessageLevel.Error );
-						mLog.Log( e, AppLogMessageLevel.Error );
-					}
-					finally
-					{
-						mLoggingFailure = false;
-					}
+					mLog.Log( "Event handler failed for " + inEvent.Name, AppLogMessageLevel.Error );
+					mLog.Log( e, AppLogMessageLevel.Error );
 				}
 			}
 		}

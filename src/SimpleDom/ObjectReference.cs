@@ -606,10 +606,6 @@ namespace PVD2Model.SimpleDom
       inSerializer.Serialize( "Property", ref m_Property.m_Handle );
     }
   }
-}
-
-namespace PVD2Model.SimpleDom
-{
 
   /// <summary>
   /// References a struct view inside one entry of an array property. Alive while the object

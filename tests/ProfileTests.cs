@@ -1,0 +1,86 @@
+using System;
+using System.Linq;
+using ObjectFrameDBNet;
+using PVD2Model;
+using PVD2Model.Implementation;
+using Xunit;
+
+namespace PVD2Model.Tests
+{
+	/// <summary>
+	/// t3-profile.ofdb: SDK "PhysX" with events 1 "Sim.solve", 2 "Sim.narrow.collide", 3 "idle"; the
+	/// counter factors 2/1 (tens of ns) sit only in the old DBConfigurationData object, so one
+	/// timestamp unit is 20 ns. One chunk in frame 1: thread 7 (Normal) and thread 3 (High, with a
+	/// CUDA batch of two kernels).
+	/// </summary>
+	public class ProfileTests
+	{
+		static ProfileNanosecondBounds B(ulong inStart, ulong inStop) { return new ProfileNanosecondBounds(inStart, inStop); }
+
+		static ProfileDataset OpenFrameOne(Host inHost)
+		{
+			var app = inHost.Open("t3-profile.ofdb");
+			app.DB.CurrentFrame = 1;
+			return (ProfileDataset)app.DB.GetProfileDatasetForCurrentFrame();
+		}
+
+		[Fact]
+		public void CurrentFrameProfileHoldsThreadsEventsAndCudaBatches()
+		{
+			using (var host = new Host())
+			{
+				var app = host.Open("t3-profile.ofdb");
+				app.DB.CurrentFrame = 0;
+				Assert.Null(app.DB.GetProfileDatasetForCurrentFrame());
+				app.DB.CurrentFrame = 1;
+				var ds = (ProfileDataset)app.DB.GetProfileDatasetForCurrentFrame();
+
+				Assert.Equal(new uint[] { 3, 7 }, ds.Threads.Select(item => item.Name));
+				var main = (ProfileThread)ds.Threads.Last();
+				Assert.Equal(ThreadPriority.Normal, main.Priority);
+				Assert.Equal(new[] { "Sim.solve", "Sim.narrow.collide" }, main.Events.Select(item => item.Subsystem + "." + item.Name));
+				var solve = main.Events.First();
+				Assert.Equal("PhysX", solve.SDK);
+				Assert.Equal(new[] { B(2000, 6000), B(8000, 9000) }, solve.Occurances.Select(item => item.Bounds));
+				Assert.Equal(new long[] { 42, 8 }, solve.Occurances.Select(item => item.Value));
+				Assert.Equal(new byte[] { 1, 2 }, new[] { solve.Occurances.First().CPUIdStart, solve.Occurances.First().CPUIdStop });
+				Assert.Equal(B(2000, 9000), ds.Bounds);
+
+				var batch = ds.CudaBatches.Single();
+				Assert.Equal(B(500000, 1000000), batch.Bounds);
+				Assert.Equal(new[] { "PhysX/Sim.solve", "PhysX/Sim.narrow.collide" }, batch.Events.Select(item => item.Id.ToString()));
+				Assert.Equal(new[] { B(500000, 750000), B(750000, 1000000) }, batch.Events.Select(item => item.Bounds));
+
+				app.HiddenProfileEvents = new[] { new ProfileDatasetEventId("PhysX", "Sim", "solve") };
+				Assert.Equal(new[] { "collide" }, main.GetExposedEvents(app.HiddenProfileEvents).Select(item => item.Name));
+				ds.RecalculateBounds(app.HiddenProfileEvents);
+				Assert.Equal(B(750000, 1000000), batch.Bounds);
+				Assert.Equal(B(2400, 1000000), ds.Bounds);
+			}
+		}
+
+		[Fact]
+		public void OccurrencesPairStartsAndStopsAndClipToBounds()
+		{
+			using (var host = new Host())
+			{
+				var ds = OpenFrameOne(host);
+				var worker = ds.Threads.First();
+				// A stop before any start runs from 0, a start never stopped runs to the end of time.
+				var idle = worker.Events.Single(item => item.Name == "idle");
+				Assert.Equal("", idle.Subsystem);
+				Assert.Equal(new[] { B(0, 3000), B(4000, 5200), B(5600, ulong.MaxValue) }, idle.Occurances.Select(item => item.Bounds));
+				Assert.Equal(B(3000, 5600), idle.Bounds);
+				Assert.Equal(1000UL + 1200 + 3400, idle.GetOccurancesTotal(ds.Bounds));
+				// An id no Event child declares is named by its number.
+				var undeclared = worker.Events.Single(item => item.Name == "9");
+				Assert.Equal(new[] { B(4200, 4400) }, undeclared.Occurances.Select(item => item.Bounds));
+				Assert.Equal(new[] { B(2000, 3000), B(4000, 5200), B(5600, 9000) }, worker.GetOccupiedBounds(new ProfileDatasetEventId[0], ds.Bounds));
+
+				var solve = ds.Threads.Last().Events.First();
+				Assert.Equal(42L, solve.GetOccurancesValuesTotal(B(0, 7000)));
+				Assert.Equal(50L, solve.GetOccurancesValuesTotal(B(0, 9000)));
+			}
+		}
+	}
+}

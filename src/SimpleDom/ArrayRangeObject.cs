@@ -72,7 +72,7 @@ namespace PVD2Model.SimpleDom
 				// If BreakdownArray declines to split, the individual entries are listed directly;
 				// otherwise sub-ranges of newDelta items are listed. For example, 250 items with a
 				// delta of 100 give [0,100), [100,200) and [200,250).
-				if (DBArrayObject.BreakdownArray(myLength, out newDelta) == false)
+				if (DBArrayObject.BreakdownArray(myLength, out newDelta))
 				{
 					foreach (var item in Children)
 						yield return item;

@@ -87,6 +87,7 @@ namespace PVD2Model.Tests
 				IDBObject last = ((DBObjectBase)((DBObjectBase)tail).UIChildren.Last()).UIChildren.Last();
 				Assert.Equal(7, last.GetPropertyValue("Value"));
 				Assert.Equal("t2.Item[122]", last.ToString());
+				Assert.Equal(1.5f, last.Children.Single().GetPropertyValue("X"));
 
 				IDBObject slots = children[2];
 				Assert.Equal("Slots - t2.Slot,0 - 12", slots.ToString());

@@ -86,7 +86,7 @@ namespace PVD2Model.SimpleDom
 		public override bool IsAlive { get { return base.IsAlive && m_Index < DBImpl.GetArrayObjectLength( ObjPtr ); } }
 		public override object GetPropertyValue(string inPropName)
 		{
-			IPropertyAccessor am = GetPropertyAccessor( ExpandPropertyName( inPropName ) );
+			IPropertyAccessor am = GetPropertyAccessor( inPropName );
 			// Property values are read at this entry's index in the array rather than from the
 			// whole object.
 			return am != null ? am.GetValue( this, m_Index ) : null;

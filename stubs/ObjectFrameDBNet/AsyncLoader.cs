@@ -149,7 +149,8 @@ namespace ObjectFrameDBNet
                 m_DB = null;
                 Monitor.PulseAll(m_Lock);
             }
-            m_Stream.Dispose();
+            // Off the caller's thread: disposing a pipe blocks while the loader's read is pending.
+            ThreadPool.QueueUserWorkItem(state => m_Stream.Dispose());
             return retval;
         }
 

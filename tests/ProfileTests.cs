@@ -8,7 +8,7 @@ using Xunit;
 namespace PVD2Model.Tests
 {
 	/// <summary>
-	/// t3-profile.ofdb: SDK "PhysX" with events 1 "Sim.solve", 2 "Sim.narrow.collide", 3 "idle"; the
+	/// t3-profile.ofdb: SDK "Engine" with events 1 "Sim.solve", 2 "Sim.narrow.collide", 3 "idle"; the
 	/// counter factors 2/1 (tens of ns) sit only in the old DBConfigurationData object, so one
 	/// timestamp unit is 20 ns. One chunk in frame 1: thread 7 (Normal) and thread 3 (High, with a
 	/// CUDA batch of two kernels).
@@ -40,7 +40,7 @@ namespace PVD2Model.Tests
 				Assert.Equal(ThreadPriority.Normal, main.Priority);
 				Assert.Equal(new[] { "Sim.solve", "Sim.narrow.collide" }, main.Events.Select(item => item.Subsystem + "." + item.Name));
 				var solve = main.Events.First();
-				Assert.Equal("PhysX", solve.SDK);
+				Assert.Equal("Engine", solve.SDK);
 				Assert.Equal(new[] { B(2000, 6000), B(8000, 9000) }, solve.Occurances.Select(item => item.Bounds));
 				Assert.Equal(new long[] { 42, 8 }, solve.Occurances.Select(item => item.Value));
 				Assert.Equal(new byte[] { 1, 2 }, new[] { solve.Occurances.First().CPUIdStart, solve.Occurances.First().CPUIdStop });
@@ -48,10 +48,10 @@ namespace PVD2Model.Tests
 
 				var batch = ds.CudaBatches.Single();
 				Assert.Equal(B(500000, 1000000), batch.Bounds);
-				Assert.Equal(new[] { "PhysX/Sim.solve", "PhysX/Sim.narrow.collide" }, batch.Events.Select(item => item.Id.ToString()));
+				Assert.Equal(new[] { "Engine/Sim.solve", "Engine/Sim.narrow.collide" }, batch.Events.Select(item => item.Id.ToString()));
 				Assert.Equal(new[] { B(500000, 750000), B(750000, 1000000) }, batch.Events.Select(item => item.Bounds));
 
-				app.HiddenProfileEvents = new[] { new ProfileDatasetEventId("PhysX", "Sim", "solve") };
+				app.HiddenProfileEvents = new[] { new ProfileDatasetEventId("Engine", "Sim", "solve") };
 				Assert.Equal(new[] { "collide" }, main.GetExposedEvents(app.HiddenProfileEvents).Select(item => item.Name));
 				ds.RecalculateBounds(app.HiddenProfileEvents);
 				Assert.Equal(B(750000, 1000000), batch.Bounds);

@@ -70,7 +70,7 @@ namespace PVD2Model.Tests
 				app.DB.CurrentFrame = 1;
 				IObjectReference sdk = app.DB.AllObjects.First().ToReference();
 				IObjectReference body = app.DB.AllObjects.Last().ToReference();
-				var ids = new[] { new ProfileDatasetEventId("PhysX", "Sim", "solve"), new ProfileDatasetEventId("PhysX", "Sim", "collide") };
+				var ids = new[] { new ProfileDatasetEventId("Engine", "Sim", "solve"), new ProfileDatasetEventId("Engine", "Sim", "collide") };
 				IDataset fast = null, mixed = null, times = null, values = null;
 				app.DB.RunPropertyQuery(new[] { body }, "Mass", new[] { "Mass" }, "mass", dataset => fast = dataset);
 				// The SDK has no Mass, so this takes the slower query over every frame.
@@ -85,7 +85,7 @@ namespace PVD2Model.Tests
 				Assert.Equal(new[] { 1, 1.5, 2, 2.5 }, fast.Data);
 				Assert.Equal(new[] { "Frame", "Body", "SDK" }, mixed.Columns);
 				Assert.Equal(new[] { 0, 0, 0, 1, 1.5, 0, 2, 2.5, 0 }, mixed.Data);
-				Assert.Equal(new[] { "Frame", "PhysX/Sim.solve", "PhysX/Sim.collide" }, times.Columns);
+				Assert.Equal(new[] { "Frame", "Engine/Sim.solve", "Engine/Sim.collide" }, times.Columns);
 				Assert.Equal(new double[] { 1, 2000, 500, 2, 500, 100 }, times.Data);
 				Assert.Equal(new double[] { 1, 0, 42, 2, 0, -5 }, values.Data);
 			}

@@ -83,8 +83,8 @@ namespace PVD2Model.Tests
 			{
 				var app = OpenWithCommands(host, "t3-profile.ofdb");
 				// Thread 3 keeps no event; thread 7 keeps only collide, 2400..3200 ns.
-				app.HiddenProfileEvents = new[] { new ProfileDatasetEventId("PhysX", "Sim", "solve"),
-					new ProfileDatasetEventId("PhysX", "", "idle"), new ProfileDatasetEventId("PhysX", "", "9") };
+				app.HiddenProfileEvents = new[] { new ProfileDatasetEventId("Engine", "Sim", "solve"),
+					new ProfileDatasetEventId("Engine", "", "idle"), new ProfileDatasetEventId("Engine", "", "9") };
 				app.CallDynamicCommand("Graph Thread Utilization");
 				Assert.True(host.Pump());
 				var chart = host.Charts.Single();

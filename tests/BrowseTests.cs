@@ -95,11 +95,51 @@ namespace PVD2Model.Tests
 				Assert.Equal(255, ((DBObjectBase)((DBObjectBase)slots).UIChildren.Last()).UIChildren.Last().GetPropertyValue("Mask"));
 
 				// Pre-order: the root, its Pose struct, the array and each entry with its Pos struct,
-				// the array property with each slot and its Shape struct, then the database child and its Pos.
+				// the array property with each slot and its Shape struct, Deep and Deep.In, then the
+				// database child and its Pos.
 				List<IDBObject> depthFirst = ((DBEngineBase)app.DB).DepthFirstObjects.ToList();
-				Assert.Equal(1 + 1 + 1 + 2 * 123 + 1 + 2 * 12 + 2, depthFirst.Count);
+				Assert.Equal(1 + 1 + 1 + 2 * 123 + 1 + 2 * 12 + 2 + 2, depthFirst.Count);
 				Assert.Equal(new[] { "t2.Root", "t2.Root.Pose", "t2.Item", "t2.Item[0]", "t2.Item[0].Pos" }, depthFirst.Take(5).Select(item => item.ToString()));
 				Assert.Equal(new[] { "t2.Item", "t2.Item.Pos" }, depthFirst.Skip(depthFirst.Count - 2).Select(item => item.ToString()));
+			}
+		}
+
+		[Fact]
+		public void NestedStructViewHasTheEnclosingViewAsParent()
+		{
+			using (var host = new Host())
+			{
+				var app = host.Open("t2-browse.ofdb");
+				app.DB.CurrentFrame = 1;
+				IDBObject inner = app.DB.RootObjects.Single().Children.ElementAt(3).Children.Single();
+				Assert.Equal("t2.Root.Deep.In", inner.ToString());
+				Assert.Equal(new[] { "t2.Root.Deep", "t2.Root" }, inner.Parents.Select(item => item.ToString()));
+			}
+		}
+
+		[Fact]
+		public void StructInAnArrayPropertyEntryReadsTheEntrysFields()
+		{
+			using (var host = new Host())
+			{
+				var app = host.Open("t2-browse.ofdb");
+				app.DB.CurrentFrame = 1;
+				IDBObject shape = app.DB.RootObjects.Single().Children.ElementAt(2).Children.Last().Children.Single();
+				Assert.Equal(new[] { "Radius" }, ((DBObjectBase)shape).Properties);
+				Assert.Equal(2.5f, shape.GetPropertyValue("Radius"));
+			}
+		}
+
+		[Fact]
+		public void ArrayPropertyEntryNamesDropOnlyTheNamespace()
+		{
+			using (var host = new Host())
+			{
+				var app = host.Open("t2-browse.ofdb");
+				app.DB.CurrentFrame = 1;
+				IDBObject slot = app.DB.RootObjects.Single().Children.ElementAt(2).Children.Last();
+				Assert.Equal("Slots - Slot[11]", slot.ToReference().ToDBString(false, app.DB));
+				Assert.Equal("Slots - Slot[11].Shape", slot.Children.Single().ToReference().ToDBString(false, app.DB));
 			}
 		}
 

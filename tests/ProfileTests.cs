@@ -11,7 +11,7 @@ namespace PVD2Model.Tests
 	/// t3-profile.ofdb: SDK "Engine" with events 1 "Sim.solve", 2 "Sim.narrow.collide", 3 "idle"; the
 	/// counter factors 2/1 (tens of ns) sit only in the old DBConfigurationData object, so one
 	/// timestamp unit is 20 ns. One chunk in frame 1: thread 7 (Normal) and thread 3 (High, with a
-	/// CUDA batch of two kernels).
+	/// CUDA batch of three kernels in one block: solve, collide, collide 125000 ns later).
 	/// </summary>
 	public class ProfileTests
 	{
@@ -56,6 +56,29 @@ namespace PVD2Model.Tests
 				ds.RecalculateBounds(app.HiddenProfileEvents);
 				Assert.Equal(B(750000, 1000000), batch.Bounds);
 				Assert.Equal(B(2400, 1000000), ds.Bounds);
+			}
+		}
+
+		[Fact]
+		public void FrameProfileTakesOnlyTheFramesOwnChunks()
+		{
+			using (var host = new Host())
+			{
+				var app = host.Open("t2-profile.ofdb");
+				app.DB.CurrentFrame = 2;
+				var ds = (ProfileDataset)app.DB.GetProfileDatasetForCurrentFrame();
+				var solve = ds.Threads.Single().Events.Single(item => item.Name == "solve");
+				Assert.Equal(new[] { B(4000, 4500) }, solve.Occurances.Select(item => item.Bounds));
+			}
+		}
+
+		[Fact]
+		public void CudaKernelsOfOneBlockAreSkewedByTheirEarliestOffset()
+		{
+			using (var host = new Host())
+			{
+				var collide = (CudaEvent)OpenFrameOne(host).CudaBatches.Single().Events.Last();
+				Assert.Equal(new[] { B(750000, 1000000), B(875000, 950000) }, collide.Occurances.Select(item => item.Bounds));
 			}
 		}
 

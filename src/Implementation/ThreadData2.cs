@@ -53,7 +53,7 @@ namespace PVD2Model.Implementation
 				// Skew for an occurrence is its start offset from this event's earliest start; per
 				// hardware block the local pass keeps the smallest such offset seen.
 				ulong skew = evt.Bounds.Start - mBounds.Start;
-				if ( skewMap.TryGetValue( evt.HardwareBlock, out skew ) )
+				if ( localSkewMap.TryGetValue( evt.HardwareBlock, out skew ) )
 					skew = Math.Min( skew, evt.Bounds.Start - mBounds.Start );
 				else
 					skew = evt.Bounds.Start - mBounds.Start;

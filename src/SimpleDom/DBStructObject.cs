@@ -19,6 +19,8 @@ namespace PVD2Model.SimpleDom
 			m_PropertyPrefix = inPropertyPrefix;
 		}
 		public string PropertyPrefix { get { return m_PropertyPrefix; } }
+		/// <summary>The class whose properties the prefix selects from.</summary>
+		protected virtual SFullClassName OwnerTypeName { get { return base.TypeName; } }
 		public override bool IsTopLevel { get { return false; } }
 		/// <summary>
 		/// The type name is extended with the prefix so struct views get their own custom-property
@@ -36,7 +38,7 @@ namespace PVD2Model.SimpleDom
 				string thePrefix = m_PropertyPrefix + ".";
 				// Keeps only properties strictly under the prefix and strips it; with prefix
 				// "pos", "pos.x" yields "x" while "pos" itself is dropped.
-				return GetRawProperties(base.TypeName).Where(prop => prop.StartsWith(thePrefix) && prop.Length > thePrefix.Length).Select(prop => prop.Substring(thePrefix.Length));
+				return GetRawProperties(OwnerTypeName).Where(prop => prop.StartsWith(thePrefix) && prop.Length > thePrefix.Length).Select(prop => prop.Substring(thePrefix.Length));
 			}
 		}
 		public override IEnumerable<IDBObject> Children
@@ -54,11 +56,10 @@ namespace PVD2Model.SimpleDom
 				if (engine != null)
 				{
 					IObjectReference theRef = ToReference();
-					// Nested prefixes also yield the enclosing view; the substring starts at the
-					// dot itself, so "a.b" yields ".b".
+					// Nested prefixes also yield the enclosing view: "a.b" yields "a".
 					if (m_PropertyPrefix.IndexOf('.') > 0)
 					{
-						string theNewPrefix = m_PropertyPrefix.Substring(m_PropertyPrefix.IndexOf('.'));
+						string theNewPrefix = m_PropertyPrefix.Substring(0, m_PropertyPrefix.LastIndexOf('.'));
 						yield return new DBStructObject(this.Handle, engine, theNewPrefix, theRef);
 					}
 					yield return DBObjectBase.Create(this.Handle.m_Handle, engine);
@@ -68,7 +69,7 @@ namespace PVD2Model.SimpleDom
 		protected override IPropertyAccessor InternalGetPropertyAccessor(string inPropName)
 		{
 			// Accessors are looked up against the underlying type, not the prefixed TypeName.
-			return DoInternalGetPropertyAccessor(base.TypeName, inPropName);
+			return DoInternalGetPropertyAccessor(OwnerTypeName, inPropName);
 		}
 		public override IObjectReference ToReference()
 		{

@@ -574,9 +574,9 @@ namespace PVD2Model.SimpleDom
     {
       if ( m_Handle.m_Handle != 0 )
       {
-        string typeName = CDBObjectBaseReference.GetObjectTypeName( inDB.DB.GetObjectTypeName( inDB.DB.GetArrayPropertyTypeIndex( m_Property ) ) );
+        string typeName = CDBObjectBaseReference.ProcessObjectName( CDBObjectBaseReference.GetObjectTypeName( inDB.DB.GetObjectTypeName( inDB.DB.GetArrayPropertyTypeIndex( m_Property ) ) ), inDisplayNamespaces );
         string propName = inDB.DB.GetPropertyDesc( m_Property ).m_Name;
-        return CDBObjectBaseReference.ProcessObjectName( string.Format( "{0} - {1}[{2}]", propName, typeName, m_EntryIndex ), inDisplayNamespaces );
+        return string.Format( "{0} - {1}[{2}]", propName, typeName, m_EntryIndex );
       }
       return "InvalidHandle";
     }
@@ -648,9 +648,9 @@ namespace PVD2Model.SimpleDom
     {
       if ( m_Handle.m_Handle != 0 )
       {
-        string typeName = CDBObjectBaseReference.GetObjectTypeName( inDB.DB.GetObjectTypeName( inDB.DB.GetArrayPropertyTypeIndex( m_Property ) ) );
+        string typeName = CDBObjectBaseReference.ProcessObjectName( CDBObjectBaseReference.GetObjectTypeName( inDB.DB.GetObjectTypeName( inDB.DB.GetArrayPropertyTypeIndex( m_Property ) ) ), inDisplayNamespaces );
         string propName = inDB.DB.GetPropertyDesc( m_Property ).m_Name;
-        return CDBObjectBaseReference.ProcessObjectName( string.Format( "{0} - {1}[{2}].{3}", propName, typeName, m_EntryIndex, m_PropertyPrefix ), inDisplayNamespaces );
+        return string.Format( "{0} - {1}[{2}].{3}", propName, typeName, m_EntryIndex, m_PropertyPrefix );
       }
       return "InvalidHandle";
     }

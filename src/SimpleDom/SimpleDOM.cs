@@ -128,11 +128,12 @@ namespace PVD2Model.SimpleDom
 		/// object.
 		/// </summary>
 		public override ObjectFrameDBNet.SFullClassName TypeName { get { return DBImpl.GetObjectTypeName( DBImpl.GetArrayPropertyTypeIndex( m_Property ) ); } }
+		protected override ObjectFrameDBNet.SFullClassName OwnerTypeName { get { return TypeName; } }
 	
 		public override object GetPropertyValue(string inPropName)
 		{
-			IPropertyAccessor am = GetPropertyAccessor( ExpandPropertyName( inPropName ) );
-			return am != null ? am.GetValue( this, m_Index ) : null;
+			IPropertyAccessor am = GetPropertyAccessor( inPropName );
+			return am != null ? am.GetValue( this, m_Property, m_Index ) : null;
 		}
 		
 		public override IObjectReference ToReference() { return new CStructArrayPropertyEntryReference( Handle, m_Property, PropertyPrefix, m_Index, m_Parent ); }

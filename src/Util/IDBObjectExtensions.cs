@@ -59,11 +59,11 @@ namespace PVD2Model.Util
         {
             SObjectHandle objHandle = inDB.PtrToHandle(inObj);
             SDataStream dataStream = inDB.GetPropertyValueDataStream(inObj, inProperty);
-            while (dataStream.IsValid())
+            while (dataStream.IsValid() && inDB.PageAndEventToAbsoluteEvent(dataStream.mEventId) >= inEarliestEvent)
             {
                 inHandler(inDB, dataStream);                
-                // Stops when PreviousDataStream returns an invalid stream, which happens once the
-                // stream's event is before inEarliestEvent or the timeline start is reached.
+                // Stops at a stream before inEarliestEvent, which is not handled, or when
+                // PreviousDataStream returns an invalid stream at the timeline start.
                 dataStream = inDB.PreviousDataStream(dataStream, objHandle, inProperty, inEarliestEvent);
             }
         }
@@ -137,8 +137,8 @@ namespace PVD2Model.Util
         {
             SDataStream dataStream = inValue;
             Int64 absoluteEvent = inDB.PageAndEventToAbsoluteEvent(dataStream.mEventId);
-            // A stream already before inStartEvent ends the walk, so the oldest value returned may
-            // come before inStartEvent; earlier history is never fetched.
+            // A stream already before inStartEvent ends the walk; the value returned may come before
+            // inStartEvent (GetStreamData leaves it out), and earlier history is never fetched.
             if (absoluteEvent >= inStartEvent)
             {
                 return inDB.GetPreviousDataStreamPropertyValue(inObject, inProp, dataStream);

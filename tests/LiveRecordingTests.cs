@@ -118,6 +118,32 @@ namespace PVD2Model.Tests
 		}
 
 		[Fact]
+		public void LoadingThatEndsWhileAnotherClipIsShownKeepsThatClipAndTheRecording()
+		{
+			using (var host = new Host())
+			using (var feed = new Feed())
+			{
+				var app = host.App;
+				app.OpenProject(feed.Loader);
+				feed.NextFrame();
+				WaitForFrames(app, 2);
+				app.PlayState = EPlayState.StoppedRecording;
+				app.PlayState = EPlayState.Recording;
+				feed.NextFrame();
+				WaitForFrames(app, 2);
+				var clip1 = app.Clips.Single();
+				app.ActivateClip(clip1);
+
+				app.Loader.CancelLoading();
+				Assert.Same(clip1, app.Clip);
+				app.DB.CurrentFrame = 1;
+				Assert.Equal(1, ProjectTests.Step(app, 1));
+				Assert.Equal(new[] { "Clip 01", "Clip 02" }, app.Clips.Select(c => c.Name));
+				Assert.DoesNotContain(host.Messages, item => item.Level == AppLogMessageLevel.Error);
+			}
+		}
+
+		[Fact]
 		public void DisconnectReachesTheDisconnectCallback()
 		{
 			using (var host = new Host())

@@ -968,6 +968,10 @@ namespace PVD2Model.Implementation
             // Whether recording was active is read before the state changes, to decide afterwards
             // whether to switch to the first clip.
             bool wasRecording = mPlayState == EPlayState.Recording || mPlayState == EPlayState.StoppedRecording;
+            // While another clip is shown it stays shown, and the recording's own play state, kept
+            // by ActivateContext, decides.
+            var shownContext = wasRecording ? null : mContext;
+            var recordingPlayState = wasRecording ? mPlayState : mRecordingContextPlaystate;
 
             var oldRecordingContext = mRecordingContext;
             mRecordingContext = null;
@@ -977,7 +981,7 @@ namespace PVD2Model.Implementation
             {
                 // Only an active recording is saved as a new clip; the final database is disposed
                 // in every case.
-                if( mPlayState == EPlayState.Recording )
+                if( recordingPlayState == EPlayState.Recording )
                 {
                     var fileInfo = mFile.CreateStream( DateTime.Now.FormatForFileSystem(), "pxd2" );
                     // Clip names use the counter padded to two digits, e.g. 3 gives "Clip 03".
@@ -985,8 +989,10 @@ namespace PVD2Model.Implementation
                     mClipIdCounter++;
                     var clipAndDB = DBLoaderManager.CreateClip( startTime, fileInfo.Key, fileInfo.Value, newClipName, FilterClipAnnotations, inFinalRecordingData );
                     EndClipWithoutSettupUpRecordingDB( oldRecordingContext, clipAndDB );
-                    mPlayState = EPlayState.Stopped;
+                    if( wasRecording )
+                        mPlayState = EPlayState.Stopped;
                 }
+                mContext = shownContext;
                 DisposeDB( inFinalRecordingData );
                 if( wasRecording )
                     ActivateClip( Clips.FirstOrDefault() );

@@ -200,6 +200,20 @@ namespace PVD2Model.Tests
 		}
 
 		[Fact]
+		public void TrimToStartShowsTheTrimmedFrameAsFrameZero()
+		{
+			using (var host = new Host())
+			{
+				var app = host.Open("t1-steps.ofdb");
+				app.DB.CurrentFrame = 1;
+				app.TrimContextClipToStartFromCurrentFrame();
+				Assert.Equal(0, app.DB.CurrentFrame);
+				Assert.Equal(new[] { 1, 2, 3, 4 }, Handles(app.DB.AllObjects.Select(o => o.ToReference())));
+				Assert.Equal(1, Step(app, 2));
+			}
+		}
+
+		[Fact]
 		public void AnnotationStoresTheViewAndRestoresItOnItsClip()
 		{
 			using (var host = new Host())

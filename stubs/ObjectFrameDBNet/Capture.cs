@@ -24,10 +24,15 @@
 //   stream  <handle> <property> <hexbytes>          appends one chunk to a DataStream property
 //   frame   <endTimestamp> <innerTime> <totalTime>  ends a frame
 //
+// Starting state (not an event; at most once, before the first frame record):
+//   start                                           the events before it are the state the capture
+//                                                   starts from (a clip cut from another database's
+//                                                   state or a live recording's next clip)
+//
 // Values: invariant-culture numbers; fixed and variable arrays as numbers separated by single
 // spaces (empty field = empty array); String with \t, \n and \\ escaped.
-// Frame 0 is event 0; frame k >= 1 is shown just after the k-th frame record;
-// FrameCount = frame records + 1.
+// Frame 0 is shown just after the starting state (event 0 without a start record); frame k >= 1
+// just after the k-th frame record; FrameCount = frame records + 1.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -79,6 +84,7 @@ namespace ObjectFrameDBNet
         public List<PropertyDecl> Properties = new List<PropertyDecl>(); // property handle h is Properties[h - 1]
         public List<CaptureEvent> Events = new List<CaptureEvent>();
         public List<int> FrameRecords = new List<int>();                 // event index of each frame record
+        public int StartEvents;                                          // events of the starting state: frame 0 is shown after them
         public Dictionary<int, CaptureEvent> Creations = new Dictionary<int, CaptureEvent>();
         public Dictionary<long, List<int>> StreamChunks = new Dictionary<long, List<int>>(); // (handle, property) -> event indices
 
@@ -127,6 +133,7 @@ namespace ObjectFrameDBNet
             CaptureData retval = CopyDeclarations();
             foreach (CaptureEvent ev in Events)
                 retval.Append(ev);
+            retval.StartEvents = StartEvents;
             return retval;
         }
 
@@ -251,6 +258,9 @@ namespace ObjectFrameDBNet
                         }
                     case "frame":
                         return new CaptureEvent { Kind = EventKind.Frame, EndTimestamp = ParseULong(f[1]), InnerTime = ParseULong(f[2]), TotalTime = ParseULong(f[3]) };
+                    case "start":
+                        StartEvents = Events.Count;
+                        return null;
                     default:
                         throw new FormatException("unknown record " + f[0]);
                 }
@@ -360,8 +370,9 @@ namespace ObjectFrameDBNet
                 foreach (SPropertyBitflagName flag in prop.Flags)
                     WriteLine(inWriter, "flag", WriteNamespace(cls.Namespace), cls.Name, prop.Name, flag.m_Name, flag.m_Value);
             }
-            foreach (CaptureEvent ev in Events)
+            for (int idx = 0; idx < Events.Count; ++idx)
             {
+                CaptureEvent ev = Events[idx];
                 switch (ev.Kind)
                 {
                     case EventKind.Create:
@@ -391,6 +402,8 @@ namespace ObjectFrameDBNet
                         WriteLine(inWriter, "frame", ev.EndTimestamp, ev.InnerTime, ev.TotalTime);
                         break;
                 }
+                if (idx + 1 == StartEvents)
+                    WriteLine(inWriter, "start");
             }
         }
 

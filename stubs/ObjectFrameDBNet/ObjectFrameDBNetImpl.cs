@@ -55,9 +55,11 @@ namespace ObjectFrameDBNet
         bool m_Disposed;
         internal long m_FileSize;
 
+        /// <summary>Starts at frame 0: just after the capture's starting state.</summary>
         public ObjectFrameDB(CaptureData inCapture)
         {
             m_Capture = inCapture;
+            SeekToEvent(inCapture.StartEvents);
         }
 
         internal CaptureData Capture { get { return m_Capture; } }
@@ -178,12 +180,13 @@ namespace ObjectFrameDBNet
             return retval;
         }
 
-        /// <summary>A database with this one's declarations whose events rebuild the current state.</summary>
+        /// <summary>A database with this one's declarations whose starting state is the current state.</summary>
         internal ObjectFrameDB CreateFromCurrentState()
         {
             ObjectFrameDB retval = new ObjectFrameDB(m_Capture.CopyDeclarations());
             foreach (CaptureEvent ev in SnapshotEvents())
                 retval.Append(ev);
+            retval.m_Capture.StartEvents = retval.m_Capture.Events.Count;
             return retval;
         }
 
@@ -202,14 +205,14 @@ namespace ObjectFrameDBNet
             set { SeekToEvent(FrameStartEvent((int)Math.Max(0, Math.Min(value, FrameCount - 1)))); }
         }
 
-        /// <summary>The frame shown at an event: the number of frame records before it.</summary>
+        /// <summary>The frame shown at an event: the number of frame records before it (frame 0 within the starting state).</summary>
         int FrameAt(long inEvent)
         {
             int index = m_Capture.FrameRecords.BinarySearch((int)Math.Min(inEvent, int.MaxValue));
             return index >= 0 ? index : ~index;
         }
 
-        long FrameStartEvent(int inFrame) { return inFrame == 0 ? 0 : m_Capture.FrameRecords[inFrame - 1] + 1; }
+        long FrameStartEvent(int inFrame) { return inFrame == 0 ? m_Capture.StartEvents : m_Capture.FrameRecords[inFrame - 1] + 1; }
 
         public long FileSize { get { return m_FileSize; } }
 
@@ -235,6 +238,8 @@ namespace ObjectFrameDBNet
 
         public SBoolLongLongResult FindNextFrameEvent(long inEvent)
         {
+            if (inEvent < FrameStartEvent(0))
+                return new SBoolLongLongResult(true, FrameStartEvent(0));
             int next = FrameAt(inEvent) + 1;
             if (next <= m_Capture.FrameRecords.Count)
                 return new SBoolLongLongResult(true, FrameStartEvent(next));
@@ -243,7 +248,7 @@ namespace ObjectFrameDBNet
 
         public SBoolLongLongResult FindPreviousFrameEvent(long inEvent)
         {
-            if (inEvent <= 0)
+            if (inEvent <= FrameStartEvent(0))
                 return new SBoolLongLongResult(false, inEvent);
             return new SBoolLongLongResult(true, FrameStartEvent(FrameAt(inEvent - 1)));
         }

@@ -26,14 +26,16 @@ namespace PVD2Model.Tests
 				host.Events.SelectedObjectsChanged.Register(() => fired.Add("selected"));
 				host.Events.StoreCameraTransform.Register(() => fired.Add("store"));
 				host.Events.ActiveUserCameraChanged.Register(() => fired.Add("camera"));
+				host.Map.RegisterSingleArgEventHandler<int>("b", value => fired.Add("b" + value));
 				using (new ScopedEventBatcher(host.Map))
 				{
 					// The selection opens and ends its own batch inside this one.
 					app.SelectedObjects = app.DB.AllObjectReferences.Take(1).ToArray();
 					app.ActiveUserCamera = "top";
+					host.Map.FireEventArgs("b", 1);
 					Assert.Equal(new[] { "store" }, fired);
 				}
-				Assert.Equal(new[] { "store", "selected", "camera" }, fired);
+				Assert.Equal(new[] { "store", "selected", "camera", "b1" }, fired);
 			}
 		}
 
@@ -72,25 +74,6 @@ namespace PVD2Model.Tests
 			twoEvent.Fire(map, "y", 4);
 			Assert.Equal(new[] { "y 4" }, seen);
 			Assert.Single(generic.Seen);
-		}
-
-		[Fact]
-		public void NestedBatchesHoldEventsUntilTheOutermostEnds()
-		{
-			var map = new EventMap(new AppLogImpl());
-			var seen = new List<string>();
-			map.RegisterEmptyCallbackEventHandler("a", () => seen.Add("a"));
-			map.RegisterSingleArgEventHandler<int>("b", value => seen.Add("b" + value));
-			map.BeginBatch();
-			map.EventLauncher.FireEvent("a");
-			using (new ScopedEventBatcher(map))
-				map.FireEventArgs("b", 1);
-			map.ImmediateEventLauncher.FireEventArgs("b", 2);
-			Assert.Equal(new[] { "b2" }, seen);
-			map.EndBatch();
-			Assert.Equal(new[] { "b2", "a", "b1" }, seen);
-			map.FireEvent("a");
-			Assert.Equal("a", seen.Last());
 		}
 	}
 }

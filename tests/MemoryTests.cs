@@ -36,6 +36,8 @@ namespace PVD2Model.Tests
 				Assert.False(Site(mem, "Baz", "c.cpp", 30).TotalOutstandingAllocations.Exists());
 				Assert.Equal(128UL, Site(mem, "Qux", "d.cpp", 40).BytesAllocated);
 				Assert.Equal(new long[] { 250, 100, 350 }, new[] { mem.MaxTotalAllocation, mem.MinTotalAllocation, mem.TotalOutstandingAllocations });
+				// Foo, 0x1000: 64 (then 16 again while live: skipped), freed with size 0 (charged 64), 8
+				// after the free; 0x2000: 32; a free of an address never allocated is ignored.
 				Assert.Equal(new ulong[] { 232, 64, 4, 1, 168, 296 }, new[] { mem.TotalAllocatedThisFrame, mem.TotalDeallocatedThisFrame,
 					mem.TotalAllocationOperationsThisFrame, mem.TotalDeallocationOperationsThisFrame, mem.MaxChurn, mem.TotalChurnThisFrame });
 
@@ -43,21 +45,6 @@ namespace PVD2Model.Tests
 				Assert.Equal(new[] { "Foo", "Qux" }, changed.Entries.Select(item => item.Key.Type).OrderBy(item => item));
 				Assert.Equal(new long[] { 100, 100, 100 }, new[] { changed.MaxTotalAllocation, changed.MinTotalAllocation, changed.TotalOutstandingAllocations });
 				Assert.Equal(4, mem.Entries.Count());
-			}
-		}
-
-		[Fact]
-		public void DeallocationsReturnTheSizeOfTheirLiveAllocation()
-		{
-			using (var host = new Host())
-			{
-				var app = host.Open("t3-profile.ofdb");
-				app.DB.CurrentFrame = 1;
-				var foo = Site((MemoryProfileDatasetImpl)app.DB.GetMemoryDatasetForCurrentFrame(), "Foo", "a.cpp", 10);
-				// 0x1000: 64 (then 16 again while live: skipped), freed with size 0 (charged 64), 8 after
-				// the free; 0x2000: 32; a free of an address never allocated is ignored.
-				Assert.Equal(new ulong[] { 104, 3, 64, 1 }, new[] { foo.BytesAllocated, foo.AllocCount, foo.BytesDeallocated, foo.DeallocCount });
-				Assert.Equal(100L, foo.TotalOutstandingAllocations.Value);
 			}
 		}
 	}

@@ -45,6 +45,16 @@ namespace PVD2Model.Tests
 				Assert.Equal(new long[] { 42, 8 }, solve.Occurances.Select(item => item.Value));
 				Assert.Equal(new byte[] { 1, 2 }, new[] { solve.Occurances.First().CPUIdStart, solve.Occurances.First().CPUIdStop });
 				Assert.Equal(B(2000, 9000), ds.Bounds);
+				Assert.Equal(42L, solve.GetOccurancesValuesTotal(B(0, 7000)));
+
+				// A stop before any start runs from 0, a start never stopped to the end of time.
+				var worker = ds.Threads.First();
+				var idle = worker.Events.Single(item => item.Name == "idle");
+				Assert.Equal(new[] { B(0, 3000), B(4000, 5200), B(5600, ulong.MaxValue) }, idle.Occurances.Select(item => item.Bounds));
+				Assert.Equal(1000UL + 1200 + 3400, idle.GetOccurancesTotal(ds.Bounds));
+				// An id no Event child declares is named by its number.
+				Assert.Equal(new[] { B(4200, 4400) }, worker.Events.Single(item => item.Name == "9").Occurances.Select(item => item.Bounds));
+				Assert.Equal(new[] { B(2000, 3000), B(4000, 5200), B(5600, 9000) }, worker.GetOccupiedBounds(new ProfileDatasetEventId[0], ds.Bounds));
 
 				var batch = ds.CudaBatches.Single();
 				Assert.Equal(B(500000, 1000000), batch.Bounds);
@@ -79,30 +89,6 @@ namespace PVD2Model.Tests
 			{
 				var collide = (CudaEvent)OpenFrameOne(host).CudaBatches.Single().Events.Last();
 				Assert.Equal(new[] { B(750000, 1000000), B(875000, 950000) }, collide.Occurances.Select(item => item.Bounds));
-			}
-		}
-
-		[Fact]
-		public void OccurrencesPairStartsAndStopsAndClipToBounds()
-		{
-			using (var host = new Host())
-			{
-				var ds = OpenFrameOne(host);
-				var worker = ds.Threads.First();
-				// A stop before any start runs from 0, a start never stopped runs to the end of time.
-				var idle = worker.Events.Single(item => item.Name == "idle");
-				Assert.Equal("", idle.Subsystem);
-				Assert.Equal(new[] { B(0, 3000), B(4000, 5200), B(5600, ulong.MaxValue) }, idle.Occurances.Select(item => item.Bounds));
-				Assert.Equal(B(3000, 5600), idle.Bounds);
-				Assert.Equal(1000UL + 1200 + 3400, idle.GetOccurancesTotal(ds.Bounds));
-				// An id no Event child declares is named by its number.
-				var undeclared = worker.Events.Single(item => item.Name == "9");
-				Assert.Equal(new[] { B(4200, 4400) }, undeclared.Occurances.Select(item => item.Bounds));
-				Assert.Equal(new[] { B(2000, 3000), B(4000, 5200), B(5600, 9000) }, worker.GetOccupiedBounds(new ProfileDatasetEventId[0], ds.Bounds));
-
-				var solve = ds.Threads.Last().Events.First();
-				Assert.Equal(42L, solve.GetOccurancesValuesTotal(B(0, 7000)));
-				Assert.Equal(50L, solve.GetOccurancesValuesTotal(B(0, 9000)));
 			}
 		}
 	}

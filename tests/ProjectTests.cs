@@ -286,6 +286,13 @@ namespace PVD2Model.Tests
 				app.CollapsedProfileThreads = new uint[] { 2, 1 };
 				Assert.Equal(1, changes);
 				Assert.Equal(new uint[] { 1, 2 }, app.CollapsedProfileThreads);
+
+				host.Events.WatchedPropertiesChanged.Register(() => ++changes);
+				app.WatchedProperties = new[] { "Step" };
+				Assert.Equal(new[] { "Step" }, app.WatchedProperties);
+				app.WatchedProperties = null;
+				Assert.Empty(app.WatchedProperties);
+				Assert.Equal(3, changes);
 			}
 		}
 

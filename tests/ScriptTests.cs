@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using PVD2Model;
+using PVD2Model.SimpleDom;
 using PVD2Model.Util;
 using Xunit;
 
@@ -37,9 +39,13 @@ namespace PVD2Model.Tests
 				var app = OpenWithCommands(host, "t3-script.ofdb");
 				Assert.Equal(new[] { 11 }, Run(host, "Select Objects", "ConvexMesh"));
 				// Box has three contact hits (one contact through both its shapes), ground two, ball one.
-				Assert.Equal(new[] { 2, 4 }, Run(host, "Find high contact actors", "2"));
+				Assert.Equal(new[] { 2, 4 }, Run(host, "Find high contact actors", "1"));
 				Assert.Equal(new[] { 3, 12 }, Run(host, "Find objects by Id", "3, 12,0,x"));
 				Assert.Equal(new[] { 3 }, Run(host, "Find objects by Stream Id", "0x11"));
+				// A contact's missing shape adds nothing.
+				var counts = new Dictionary<IDBObject, int>();
+				new ScriptExtensions(app).CountParentOfType(null, item => true, counts);
+				Assert.Empty(counts);
 
 				var box = app.DB.AllObjects.Single(item => item.Handle.m_Handle == 2);
 				Assert.Equal("physx3.PxRigidDynamic", box.GetPropertyValue("Object Type"));

@@ -18,12 +18,11 @@ namespace PVD2Model.Util
         //you can check whether hex or not
         public static bool CheckForHexadecimalPrefix(string inNumber, out string outTrimmedNumber)
         {
-            // The prefix check runs on the untrimmed input, so leading spaces stop hex detection
-            // while the non-hex result is still trimmed.
+            // The prefix check runs on the trimmed input, so " 0x11" is hex too.
             outTrimmedNumber = inNumber.Trim();
-            if (inNumber.StartsWith("0X") || inNumber.StartsWith("0x"))
+            if (outTrimmedNumber.StartsWith("0X") || outTrimmedNumber.StartsWith("0x"))
             {
-                outTrimmedNumber = inNumber.Substring(2);
+                outTrimmedNumber = outTrimmedNumber.Substring(2);
                 return true;
             }
             return false;

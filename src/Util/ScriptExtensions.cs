@@ -167,6 +167,9 @@ namespace PVD2Model.Util
 
 		public void CountParentOfType(IDBObject inChild, SingleArgDelegateWithReturn<bool,IDBObject> inPredicate, Dictionary<IDBObject,int> retval)
 		{
+			// A shape that is not there, a null or dead reference, has no parents to count.
+			if (inChild == null)
+				return;
 			foreach( IDBObject item in inChild.Parents)
 			{
 				if (inPredicate(item))
@@ -214,9 +217,8 @@ namespace PVD2Model.Util
 		{
 			int theContactCount = (int)Marshalling.MarshalToInt(app.UI.GetScriptUserInput("Select actors with more contacts than:"));
 			KeyValuePair<Dictionary<IDBObject,int>, int> contactCounts = CreateActorContactDictionary( app.DB.AllObjects, app.DB);
-			// Uses >=, so an input of 3 also selects actors with exactly 3 contacts, despite the
-			// "more than" prompt.
-			return contactCounts.Key.Where(item=>item.Value >=theContactCount).Select(item=>item.Key);
+			// Strictly more: an input of 3 leaves out actors with exactly 3 contacts.
+			return contactCounts.Key.Where(item=>item.Value >theContactCount).Select(item=>item.Key);
 		}
 
 		public void FindObjectByStreamId()

@@ -42,6 +42,11 @@ namespace PVD2Model.Tests
 			Assert.Equal(1, counts[19]);
 			Assert.Equal(6, counts.Sum());
 
+			// A range under 19 gives bins narrower than one: 0 to 1.9 gives bins 0.1 wide.
+			double[] narrow = Dataset.BinValues(new[] { 0, 0.52, 1.9 }, "Value").Data.ToArray();
+			Assert.Equal(0.05, narrow[0], 12);
+			Assert.Equal(new double[] { 1, 0, 0, 0, 0, 1 }, narrow.Where((item, idx) => idx % 2 == 1).Take(6));
+
 			// Equal values still get bins one wide, all in the first.
 			Assert.Equal(new[] { 5.5, 2 }, Dataset.BinValues(new[] { 5, 5 }, "Value").Data.Take(2));
 			Assert.Null(Dataset.BinValues(new int[0], "Value"));
@@ -54,8 +59,11 @@ namespace PVD2Model.Tests
 			sparse.Update(new[] { "A" }, new double[] { 1 });
 			sparse.Update(new[] { "A", "B" }, new double[] { 2, 5 });
 			sparse.Update(new[] { "B", "C" }, new double[] { 6 });
+			// A, named past the last value, gets no value and is padded.
+			sparse.Update(new[] { "B", "A" }, new double[] { 7 });
+			sparse.Update(new[] { "A" }, new double[] { 3 });
 			Assert.Equal(new[] { "A", "B" }, sparse.Columns);
-			Assert.Equal(new double[] { 1, 0, 2, 5, 0, 6 }, sparse.Data);
+			Assert.Equal(new double[] { 1, 0, 2, 5, 0, 6, 0, 7, 3, 0 }, sparse.Data);
 		}
 	}
 }

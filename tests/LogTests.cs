@@ -49,7 +49,10 @@ namespace PVD2Model.Tests
 		public void RingBufferKeepsTheNewestMessagesOldestFirst()
 		{
 			var log = new AppLogImpl();
-			for (int idx = 1; idx <= 10003; ++idx)
+			for (int idx = 1; idx <= 10000; ++idx)
+				log.Log("m" + idx);
+			Assert.Equal("m10000", ((AppLogBuffer)log.Messages).LastMessage.Message);
+			for (int idx = 10001; idx <= 10003; ++idx)
 				log.Log("m" + idx);
 			var messages = log.Messages.ToArray();
 			Assert.Equal(10000, messages.Length);

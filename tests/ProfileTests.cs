@@ -89,6 +89,9 @@ namespace PVD2Model.Tests
 			{
 				var collide = (CudaEvent)OpenFrameOne(host).CudaBatches.Single().Events.Last();
 				Assert.Equal(new[] { B(750000, 1000000), B(875000, 950000) }, collide.Occurances.Select(item => item.Bounds));
+				// Each range is clipped on its own.
+				Assert.Equal(100000UL, collide.GetOccurancesTotal(B(900000, 1000000)));
+				Assert.Equal(250000UL, collide.GetOccurancesTotal(B(750000, 1000000)));
 			}
 		}
 	}

@@ -318,6 +318,11 @@ namespace PVD2Model.Tests
 				app.CloseProject(scene);
 				Assert.Same(steps, app.Projects.Single());
 				Assert.False(Directory.Exists(sceneDir));
+
+				// With no project active, the next one still becomes active.
+				app.ActiveProject = null;
+				app.ActiveProject = steps;
+				Assert.Equal(3, Step(app, 2));
 			}
 		}
 	}

@@ -125,7 +125,7 @@ namespace PVD2Model.Implementation
         }
         public AppLogMessage LastMessage { get {
             if (m_Messages.Count == 0) return null;
-            if (m_Messages.Count < m_MaxLogMessages) return m_Messages[m_Messages.Count - 1];
+            if (m_MessageOffset < 0) return m_Messages[m_Messages.Count - 1];
             return m_Messages[m_MessageOffset];
         } }
         /// <summary>

@@ -37,7 +37,7 @@ namespace PVD2Model.Implementation
                     first = false;
                     if (col.IndexOf(',') != -1)
                     {
-                        writer.Write("\" ");
+                        writer.Write("\"");
                         writer.Write(col);
                         writer.Write("\"");
                     }
@@ -127,9 +127,9 @@ namespace PVD2Model.Implementation
                 //Make a dataset
                 double range = max - min;
                 int numBins = 20;
-                // At least 1 so equal or close values still spread over bins instead of dividing
-                // by a zero width; e.g. range 0 gives binSize 1 and every value in bin 0.
-                double binSize = Math.Max(1, range / (numBins - 1));
+                // Equal values would give a zero width, so range 0 gives binSize 1 and every value
+                // in bin 0.
+                double binSize = range > 0 ? range / (numBins - 1) : 1;
                 int[] buckets = new int[numBins];
                 int curBin = 0;
                 double binMax = min;

@@ -13,8 +13,8 @@ namespace PVD2Model.Implementation
         /// </summary>
         public RecordingDBLocker(ObjectFrameDBNet.AsyncLoader inLoader) {
             mLoader = inLoader;
-            mRecordingDB = mLoader.DB;
             mLoader.Lock();
+            mRecordingDB = mLoader.DB;
         }
         public RecordingDBLocker(ObjectFrameDBNet.IObjectFrameDBNet inDB) {
             mLoader = null;

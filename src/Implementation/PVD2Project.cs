@@ -986,7 +986,6 @@ namespace PVD2Model.Implementation
                     var fileInfo = mFile.CreateStream( DateTime.Now.FormatForFileSystem(), "pxd2" );
                     // Clip names use the counter padded to two digits, e.g. 3 gives "Clip 03".
                     var newClipName = string.Format( "Clip {0:00}", mClipIdCounter );
-                    mClipIdCounter++;
                     var clipAndDB = DBLoaderManager.CreateClip( startTime, fileInfo.Key, fileInfo.Value, newClipName, FilterClipAnnotations, inFinalRecordingData );
                     EndClipWithoutSettupUpRecordingDB( oldRecordingContext, clipAndDB );
                     if( wasRecording )
@@ -1018,7 +1017,7 @@ namespace PVD2Model.Implementation
 
         void EndClipWithoutSettupUpRecordingDB( DBContext inContext, KeyValuePair<DBClip, IObjectFrameDBNet> clipAndDB )
         {
-            // The counter also rises here, so one recorded clip can advance it more than once.
+            // The counter rises here, once for each recorded clip.
             mClipIdCounter++;
             var newContext = inContext.Clone( clipAndDB.Key );
             Freeze();

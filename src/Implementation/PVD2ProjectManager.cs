@@ -30,7 +30,7 @@ namespace PVD2Model.Implementation
 					{
 						return;
 					}
-					if (mActiveProject.Context != null && !mActiveProject.Context.ActiveUserCamera.IsMeaningful())
+					if (mActiveProject != null && mActiveProject.Context != null && !mActiveProject.Context.ActiveUserCamera.IsMeaningful())
 					{
 						// The camera store is fired on the immediate launcher so it runs before
 						// the old project is frozen and possibly disposed.
@@ -43,7 +43,7 @@ namespace PVD2Model.Implementation
 					
 					// An active project that was never added to Projects has no other owner, so it
 					// is disposed here when replaced; listed projects stay alive for CloseProject.
-					bool mustCloseOldActiveProject = !mProjects.Contains(mActiveProject);
+					bool mustCloseOldActiveProject = mActiveProject != null && !mProjects.Contains(mActiveProject);
 					if (mustCloseOldActiveProject)
 					{
 						mActiveProject.Dispose();

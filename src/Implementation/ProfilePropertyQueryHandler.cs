@@ -46,9 +46,9 @@ namespace PVD2Model.Implementation
             // visible when the name maps are built.
             mDB.DB.SeekToEvent(mDB.DB.EventCount);
             IEnumerable<ProfileSDKNameMap> theMaps = ProfileSDKNameMap.CreateNameMaps(inDB.DB);
-            // CreateNameMaps can return null, and Where would then throw; only SDKs named by some
-            // requested id are queried.
-            mEventNames = theMaps.Where(item => IsSDKRepresented(item.Name)).ToList();
+            // CreateNameMaps returns null when the recording has no profile data, which leaves no
+            // SDK to query; only SDKs named by some requested id are queried.
+            mEventNames = theMaps.ToSafeEnumerable().Where(item => IsSDKRepresented(item.Name)).ToList();
             return mEventNames.Select(item => new InstancePropertyObject(item.SDK.m_Handle, item.ProfileData));
         }
 

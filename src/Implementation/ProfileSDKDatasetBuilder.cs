@@ -136,14 +136,14 @@ namespace PVD2Model.Implementation
 					mLog.Log( "Detected event clock rollover, cuda batch times will be incorrect", AppLogMessageLevel.Error );
 			}
 
-			// All events sharing one start clock makes this zero, and the division below then
-			// yields infinity or NaN.
+			// All events starting and ending on one clock make this zero; they then all map onto
+			// the batch start with no length.
 			uint spanClock = endClock - startClock;
 			ulong spanNanoseconds = batch.Bounds.Length;
 			
 			// Maps the device clock span linearly onto the batch's nanosecond span. Example: 5000
 			// ns over 1000 clocks is 5 ns per clock.
-			double nanosecondsPerClock = (double)((double)spanNanoseconds / (double)spanClock);
+			double nanosecondsPerClock = spanClock > 0 ? (double)((double)spanNanoseconds / (double)spanClock) : 0;
 			foreach ( var item in inEvents )
 			{
 				// Event id zero is skipped here as in AddOccurance, though it still widened the

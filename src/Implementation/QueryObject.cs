@@ -54,17 +54,19 @@ namespace PVD2Model.Implementation
         }
         public void SetQueryState(EQueryObjectState inState)
         {
-            // The check reads m_State outside the mutex, so two racing callers can both pass it.
-            if (IsValidStateChange(m_State, inState))
+            // The check and the change are made under the mutex, so of two racing callers only
+            // one can pass it.
+            bool theChanged = false;
+            using (new MutexDisposableGuard(m_Mutex))
             {
-                using (new MutexDisposableGuard(m_Mutex))
-                {
+                theChanged = IsValidStateChange(m_State, inState);
+                if (theChanged)
                     m_State = inState;
-                }
-                // Called after the mutex is released, so the callback can read this object without
-                // holding the lock.
-                QueriesChanged();
             }
+            // Called after the mutex is released, so the callback can read this object without
+            // holding the lock.
+            if (theChanged)
+                QueriesChanged();
         }
         public double FractionComplete
         {

@@ -55,9 +55,9 @@ namespace PVD2Model.Implementation
       }
       foreach( SparseDatasetColumn column in mColumns )
       {
-        // Columns created earlier in this same loop are in the list, but their names are in
-        // columns, so they are not padded twice.
-        if( !columns.Contains( column.Name ) ) column.Data.Add( 0 );
+        // Columns given a value in this same loop are not padded again; a name past the last
+        // value got none and is padded like a missing one.
+        if( !columns.Take( nMin ).Contains( column.Name ) ) column.Data.Add( 0 );
       }
       ++mOffset;
     }

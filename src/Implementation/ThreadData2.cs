@@ -16,6 +16,7 @@ namespace PVD2Model.Implementation
 		List<CudaKernelOccurance> mOccurances = new List<CudaKernelOccurance>();
 		ProfileNanosecondBounds mBounds = ProfileNanosecondBounds.InvalidBounds();
 		IEnumerable<ProfileNanosecondBounds> mOccupiedBounds;
+		ProfileNanosecondBounds mOccupiedBoundsRange;
 		IEnumerable<CudaWarpBlockSet> mWarpBlockSets;
 		CudaBatch mBatch;
 		public CudaEvent( ProfileDatasetEventId inId, CudaBatch batch )
@@ -103,10 +104,12 @@ namespace PVD2Model.Implementation
 		public IEnumerable<CudaKernelOccurance> Occurances { get { return mOccurances; } }
 		public IEnumerable<ProfileNanosecondBounds> GetOccupiedBounds( ProfileNanosecondBounds dsBounds )
 		{
-			// Cached on first call, so later calls with a different dsBounds still return the
-			// first clipping.
-			if ( mOccupiedBounds == null )
+			// Cached for the last dsBounds; a call with another range clips again.
+			if ( mOccupiedBounds == null || !mOccupiedBoundsRange.Equals( dsBounds ) )
+			{
 				mOccupiedBounds = ProfileThread.GetOccupiedBounds( mOccurances.Select( item => item.Bounds ), dsBounds, false );
+				mOccupiedBoundsRange = dsBounds;
+			}
 			return mOccupiedBounds;
 		}
 		public ICudaBatch Batch { get { return mBatch; } }

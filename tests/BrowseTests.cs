@@ -140,6 +140,10 @@ namespace PVD2Model.Tests
 				IDBObject slot = app.DB.RootObjects.Single().Children.ElementAt(2).Children.Last();
 				Assert.Equal("Slots - Slot[11]", slot.ToReference().ToDBString(false, app.DB));
 				Assert.Equal("Slots - Slot[11].Shape", slot.Children.Single().ToReference().ToDBString(false, app.DB));
+				// The first index of a block lies in that block.
+				var slots = (CArrayPropertyRangeObjectReference)app.DB.RootObjects.Single().Children.ElementAt(2).ToReference();
+				var tenth = (CArrayPropertyEntryReference)slots.NavigateTo(app.DB, 10);
+				Assert.Equal("Slots - Slot,10 - 12", tenth.Parent.ToDBString(false, app.DB));
 			}
 		}
 

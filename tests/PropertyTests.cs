@@ -27,8 +27,8 @@ namespace PVD2Model.Tests
 				Assert.Equal(new[] { 0f, 0f, 0f, 1f, 0f, 4f, 0f }, (float[])box.GetPropertyValue("GlobalPose"));
 				Assert.Equal(5, scene.GetPropertyValue("Flags"));
 				Assert.Equal(1, ((IObjectReference)box.GetPropertyValue("Scene")).Handle.m_Handle);
-				// Flags has flag names and a semantic the table does not list, so it is a bitfield;
-				// Solver has flag names too but stays an enumeration.
+				// Flags has flag names and no semantic, so it is a bitfield; Solver has flag names too
+				// but stays an enumeration.
 				Assert.Equal(new[] { EExtendedPropertyType.Bitfield, EExtendedPropertyType.EnumerationValue, EExtendedPropertyType.ObjectId, EExtendedPropertyType.Direction },
 					new[] { "Flags", "Solver", "Contacts", "Gravity" }.Select(item => scene.GetPropertyAccessor(item).PropertyType));
 				Assert.Equal(new[] { EExtendedPropertyType.Transform, EExtendedPropertyType.Bool, EExtendedPropertyType.Single, EExtendedPropertyType.Bounds3, EExtendedPropertyType.ArrayProperty },

@@ -1,6 +1,9 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
+using ObjectFrameDBNet;
 using PVD2Model.Implementation;
 using PVD2Model.SimpleDom;
 using PVD2Model.Util;
@@ -13,6 +16,19 @@ namespace PVD2Model.Tests
 		static double Mass(IObjectFrameDB inDB, IEnumerable<IDBObject> inObjects)
 		{
 			return inObjects.Where(item => item.TypeName.m_Name == "Body").Sum(item => (double)(float)item.GetPropertyValue("Mass"));
+		}
+
+		/// <summary>Numbers the frames it handles and throws on the second.</summary>
+		sealed class SecondFrameFails : IPropertyQueryHandler
+		{
+			int mFrames;
+			public IEnumerable<InstancePropertyObject> BeforeQueryStarts(IObjectFrameDB inDB) { return new InstancePropertyObject[0]; }
+			public FrameQueryResult HandleFrame(IDBPropertyQueryFrameResult inFrame)
+			{
+				if (++mFrames == 2)
+					throw new InvalidOperationException("bad frame");
+				return new FrameQueryResult(new[] { "n" }, new double[] { mFrames });
+			}
 		}
 
 		[Fact]
@@ -33,6 +49,47 @@ namespace PVD2Model.Tests
 				Assert.Equal(0, app.DB.CurrentFrame);
 				app.UpdateOngoingQueries();
 				Assert.Empty(app.OngoingQueries);
+			}
+		}
+
+		[Fact]
+		public void EngineWithoutAnApplicationInterfaceCallsBackFromTheQueryThread()
+		{
+			using (var host = new Host())
+			using (var done = new ManualResetEventSlim())
+			{
+				var engine = new DBEngine(ObjectFrameDBNetImpl.CreateObjectFrameDB(host.TempDir, 4, Host.DataFile("t2-profile.ofdb")), host.Log, null, host.App.ProjectManager);
+				IDataset result = null;
+				engine.RunDBQuery((objects, db) => new[] { Mass(db, objects) }, new[] { "Mass" }, dataset => { result = dataset; done.Set(); });
+				Assert.True(done.Wait(10000));
+				Assert.Equal(new[] { 0, 0, 1, 1.5, 2, 2.5 }, result.Data);
+			}
+		}
+
+		[Fact]
+		public void QueriesFinishDespiteAFailingFrameOrNoFramesOrProfileData()
+		{
+			using (var host = new Host())
+			{
+				// One failed frame of six is logged and left out.
+				var app = host.Open("t1-steps.ofdb");
+				IDataset result = null;
+				app.DB.RunDBQuery(new SecondFrameFails(), "failing", dataset => result = dataset);
+				Assert.True(host.Pump());
+				Assert.Equal(new double[] { 1, 1, 3, 3, 4, 4, 5, 5, 6, 6 }, result.Data);
+				Assert.Contains(host.Messages, item => item.Level == AppLogMessageLevel.Error && item.Message.Contains("bad frame"));
+
+				// A capture of one frame without profile data or timestamp factors.
+				string file = host.TempFile("empty.ofdb");
+				File.WriteAllText(file, "OFDB\ntimestamp\t0\t0\n");
+				app.OpenProject(file, "empty", "empty");
+				IDataset rows = null, times = null;
+				app.DB.RunDBQuery((objects, db) => new double[] { 1 }, new[] { "x" }, dataset => rows = dataset);
+				app.DB.RunDBQuery(new ProfilePropertyQueryHandler(new[] { new ProfileDatasetEventId("Engine", "Sim", "solve") }, host.Log), "times", dataset => times = dataset);
+				Assert.True(host.Pump());
+				Assert.True(host.Pump());
+				Assert.Equal(new double[] { 0, 1 }, rows.Data);
+				Assert.NotNull(times);
 			}
 		}
 

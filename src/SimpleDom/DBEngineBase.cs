@@ -371,9 +371,9 @@ namespace PVD2Model.SimpleDom
             m_DB.Dispose();
             m_DB = null;
             inQueryObject.SetQueryState(EQueryObjectState.Finished);
-            // The query counts as failed once errors reach half the frames, e.g. 50 of 100 frames.
-            // With 0 or 1 frames, frameCount / 2 is 0, so this is always true.
-            bool theHadTooManyErrors = errorCount >= frameCount / 2;
+            // The query counts as failed once errors reach half the frames, e.g. 50 of 100 frames;
+            // with 0 or 1 frames, any error.
+            bool theHadTooManyErrors = errorCount > 0 && errorCount >= frameCount / 2;
             IDataset theDataset = inRunner.Dataset;
             // A cancelled query still gets its state set to Finished above, but no callback and no
             // failure message.
@@ -382,11 +382,12 @@ namespace PVD2Model.SimpleDom
                 if (theHadTooManyErrors == false)
                 {
                     // When an application interface exists, it decides where and when the
-                    // completion wrapper runs. Otherwise the wrapper runs directly on this thread.
+                    // completion wrapper runs. Otherwise the wrapper runs directly on this thread,
+                    // so it must not wait for this thread to end.
                     if (AppInterface != null)
                         AppInterface.HandleQueryFinished(() => QueryFinishedWrapper(runInMainThread, theCurrentThread, inQueryFinished, theDataset, theApp, theQueryName));
                     else
-                        QueryFinishedWrapper(runInMainThread, theCurrentThread, inQueryFinished, theDataset, theApp, theQueryName);
+                        QueryFinishedWrapper(true, theCurrentThread, inQueryFinished, theDataset, theApp, theQueryName);
                 }
                 else
                     Logger.Log(string.Format("Too many errors detected, query {0} failed", theQueryName), AppLogMessageLevel.Error);
@@ -434,7 +435,8 @@ namespace PVD2Model.SimpleDom
                 Thread theThread = new Thread(starter);
                 // Register the query object before starting the thread, so the application knows
                 // about it before any state change arrives.
-                AppInterface.AddQueryObject(theQueryObject);
+                if (AppInterface != null)
+                    AppInterface.AddQueryObject(theQueryObject);
                 theThread.Start();
                 return;
             }
@@ -559,9 +561,8 @@ namespace PVD2Model.SimpleDom
             // IDisposable.
             using ((IDisposable)theFrames)
             {
-                // HandleFrame runs lazily, once per frame, as the foreach pulls each result.
-                var theQueryResults = theFrames.Select(item => inQuery.HandleFrame(item));
-                foreach (FrameQueryResult theQueryResult in theQueryResults)
+                // HandleFrame runs once per frame, inside the try, as the foreach pulls each frame.
+                foreach (IDBPropertyQueryFrameResult theFrame in theFrames)
                 {
                     //Check final state
                     if (inQueryObject.IsFinal)
@@ -571,6 +572,7 @@ namespace PVD2Model.SimpleDom
 
                     try
                     {
+                        FrameQueryResult theQueryResult = inQuery.HandleFrame(theFrame);
                         theColumns.Clear();
                         theData.Clear();
                         theColumns.Add("Frame");
@@ -602,7 +604,7 @@ namespace PVD2Model.SimpleDom
                 inQueryObject.SetQueryState(EQueryObjectState.Finished);
                 // Same failure threshold as FromThreadDoRunQuery, measured against the branch's
                 // frame count.
-                bool theHadTooManyErrors = errorCount >= frameCount / 2;
+                bool theHadTooManyErrors = errorCount > 0 && errorCount >= frameCount / 2;
                 if (inQueryObject.QueryState != EQueryObjectState.Canceled)
                 {
                     if (theHadTooManyErrors == false)
@@ -610,7 +612,7 @@ namespace PVD2Model.SimpleDom
                         if (AppInterface != null)
                             AppInterface.HandleQueryFinished(() => QueryFinishedWrapper(runInMainThread, theCurrentThread, inQueryFinished, theDataset, theApp, theQueryName));
                         else
-                            QueryFinishedWrapper(runInMainThread, theCurrentThread, inQueryFinished, theDataset, theApp, theQueryName);
+                            QueryFinishedWrapper(true, theCurrentThread, inQueryFinished, theDataset, theApp, theQueryName);
                     }
                     else
                         Logger.Log(string.Format("Too many errors detected, query {0} failed", theQueryName), AppLogMessageLevel.Error);
@@ -631,7 +633,8 @@ namespace PVD2Model.SimpleDom
             {
                 ThreadStart starter = () => { theBranchEngine.FromThreadDoRunDBQuery(m_RunQueryInMainThread, inQueryName, inQuery, inQueryFinished, theQueryObject); };
                 Thread theThread = new Thread(starter);
-                AppInterface.AddQueryObject(theQueryObject);
+                if (AppInterface != null)
+                    AppInterface.AddQueryObject(theQueryObject);
                 theThread.Start();
                 return;
             }

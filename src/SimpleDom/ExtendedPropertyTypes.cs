@@ -173,8 +173,8 @@ namespace PVD2Model.SimpleDom
         /// Resolves a raw type plus optional semantic to an extended type. The first pass walks the
         /// table in order and returns the first entry of the same raw type that matches: an equal
         /// semantic, a bitfield entry when the property has bitflag names, or an entry without
-        /// semantic when the property has none. Table order decides ties, so the plain entries
-        /// placed before the semantic entries win for properties without a semantic.
+        /// semantic when the property has neither. Table order decides ties, so the plain entries
+        /// placed before the semantic entries win for properties without a semantic or flags.
         /// </summary>
         public static EExtendedPropertyType GetExtendedPropertyType(EPropertyType inType, string inSemantic, bool inHasBitfieldEntry)
         {
@@ -189,7 +189,7 @@ namespace PVD2Model.SimpleDom
                         return entry.m_Type;
                     else if (inHasBitfieldEntry && entry.m_HasBitfieldEntry && !Object.Equals(inSemantic, "Enumeration Value"))
                         return entry.m_Type;
-                    else if (!semanticValid && IsStringValid(entry.m_Semantic) == false)
+                    else if (!semanticValid && !inHasBitfieldEntry && IsStringValid(entry.m_Semantic) == false)
                         return entry.m_Type;
                 }
             }

@@ -51,7 +51,7 @@ namespace PVD2Model.SimpleDom
     }
     /// <summary>
     /// Turns "Ns###Name" into "Ns.Name", or into "Name" when namespaces are hidden. Input without
-    /// the separator comes back whole.
+    /// the separator comes back whole, an empty name too.
     /// </summary>
     public static string ProcessObjectName( string inName, bool inDisplayNamespaces )
     {
@@ -62,7 +62,7 @@ namespace PVD2Model.SimpleDom
           return string.Format( "{0}.{1}", split_name[0], split_name[1] );
         return split_name[1];
       }
-      return split_name[0];
+      return split_name.Length > 0 ? split_name[0] : inName;
     }
     public string ToDBString( bool inDisplayNamespaces, IObjectFrameDB inDB )
     {
@@ -516,7 +516,7 @@ namespace PVD2Model.SimpleDom
         if ( !DBArrayObject.BreakdownArray( currentCount, out breakdown ) )
         {
           // Move up until the requested range will be visible
-          while ( currentStart + breakdown < inIdx )
+          while ( currentStart + breakdown <= inIdx )
           {
             currentStart += breakdown;
           }

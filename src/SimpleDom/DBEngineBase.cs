@@ -382,12 +382,11 @@ namespace PVD2Model.SimpleDom
                 if (theHadTooManyErrors == false)
                 {
                     // When an application interface exists, it decides where and when the
-                    // completion wrapper runs. Otherwise the wrapper runs directly on this thread,
-                    // so it must not wait for this thread to end.
+                    // completion wrapper runs. Otherwise the wrapper runs directly on this thread.
                     if (AppInterface != null)
                         AppInterface.HandleQueryFinished(() => QueryFinishedWrapper(runInMainThread, theCurrentThread, inQueryFinished, theDataset, theApp, theQueryName));
                     else
-                        QueryFinishedWrapper(true, theCurrentThread, inQueryFinished, theDataset, theApp, theQueryName);
+                        QueryFinishedWrapper(runInMainThread, theCurrentThread, inQueryFinished, theDataset, theApp, theQueryName);
                 }
                 else
                     Logger.Log(string.Format("Too many errors detected, query {0} failed", theQueryName), AppLogMessageLevel.Error);
@@ -401,8 +400,9 @@ namespace PVD2Model.SimpleDom
         public static void QueryFinishedWrapper(bool inRunInMainThread, Thread inThread, QueryFinishedCallback inCallback, IDataset inDataset, IAppLog inApp, string inQueryName)
         {
             // Off the main thread, wait for the query thread to end first, so the dataset is no
-            // longer being written when the callback reads it.
-            if (inRunInMainThread == false)
+            // longer being written when the callback reads it; on the query thread itself there
+            // is nothing to wait for.
+            if (inRunInMainThread == false && inThread != Thread.CurrentThread)
                 inThread.Join();
             try
             {
@@ -612,7 +612,7 @@ namespace PVD2Model.SimpleDom
                         if (AppInterface != null)
                             AppInterface.HandleQueryFinished(() => QueryFinishedWrapper(runInMainThread, theCurrentThread, inQueryFinished, theDataset, theApp, theQueryName));
                         else
-                            QueryFinishedWrapper(true, theCurrentThread, inQueryFinished, theDataset, theApp, theQueryName);
+                            QueryFinishedWrapper(runInMainThread, theCurrentThread, inQueryFinished, theDataset, theApp, theQueryName);
                     }
                     else
                         Logger.Log(string.Format("Too many errors detected, query {0} failed", theQueryName), AppLogMessageLevel.Error);
